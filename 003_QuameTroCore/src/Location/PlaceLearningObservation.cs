@@ -1,0 +1,13 @@
+/*
+ * Groups an environment string set and a reason with an optional follow-up time, age, Jaccard and
+ * new-environment flag.
+ */
+namespace QuameTro.Core.Location;
+
+internal readonly record struct PlaceLearningObservation(
+    HashSet<string> Environment,
+    TimeSpan? FollowUpAt,
+    string Reason,
+    int? PreviousAgeSeconds = null,
+    double? Jaccard = null,
+    bool NewEnvironment = false);
