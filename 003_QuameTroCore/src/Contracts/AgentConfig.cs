@@ -15,6 +15,11 @@ namespace QuameTro.Core.Contracts;
 /// <param name="Ingestion">Ingestion cadence overrides — replaces the 0.3.9 hard-coded 30s batch / 15s local summary / 90s movement evidence. Null on any field = inherit the agent default (no override).</param>
 /// <param name="LlmMonthlyBudgetUsd">Operator monthly LLM budget. <c>null</c> falls through to the agent's built-in 10 USD default. The arbiter's per-device gate and the <c>llm_batch_worker</c> consult this.</param>
 /// <param name="Hash">Deterministic short hash of the canonical config body. Sent up so the server's <c>/config/summary</c> endpoint can show "this device is on config X" without re-serializing.</param>
+/// <param name="Commands">Commands waiting for this device; OutboxSync hands them on apart from the config.</param>
+/// <param name="CameraEnabled">Webcam presence checks may run. A machine policy can only turn this and the three flags after it off.</param>
+/// <param name="LocationEnabled">Location samples and visits may be collected.</param>
+/// <param name="CaptureWindowTitles">Activity buckets may carry window titles.</param>
+/// <param name="CaptureBrowserDomains">Activity buckets may carry browser domains.</param>
 [GeneratedCode("QuameTro.Contracts", "0.1.0")]
 public sealed record AgentConfig(
     int SchemaVersion,
@@ -22,7 +27,12 @@ public sealed record AgentConfig(
     AgentSensorConfig? Sensors,
     AgentIngestionConfig? Ingestion,
     decimal? LlmMonthlyBudgetUsd,
-    string? Hash);
+    string? Hash,
+    AgentCommand[]? Commands = null,
+    bool CameraEnabled = false,
+    bool LocationEnabled = true,
+    bool CaptureWindowTitles = false,
+    bool CaptureBrowserDomains = false);
 
 /// <summary>
 /// Per-sensor on/off booleans. Each defaults to <c>true</c> on the server

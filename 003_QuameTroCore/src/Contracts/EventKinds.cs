@@ -2,8 +2,6 @@
  * Declares the heartbeat, integrity and command-result events the agent reports, each getting its
  * Id and Ts through AgentEvent.
  */
-using QuameTro.Core.Enforcement;
-
 namespace QuameTro.Core.Contracts;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using QuameTro.Core.Enforcement;
-
 namespace QuameTro.Core.Contracts;
 
 /// <summary>One VPN adapter under the permission-free (interface don't need an admin).</summary>

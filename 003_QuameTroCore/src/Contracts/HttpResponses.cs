@@ -9,7 +9,12 @@ public sealed record GeolocateResponse(
     double AccuracyM,
     string? Label = null);
 
-/// <summary>Response shape for a network lookup.</summary>
+/// <summary>
+/// Response shape for a network lookup.
+/// Without attributes, names follow the context policy, so IsDatacenter becomes is_datacenter
+/// and AsnOrg becomes asn_org. The optional trailing parameters default to null and are then
+/// omitted.
+/// </summary>
 public sealed record NetworkResponse(
     string Ip,
     bool IsDatacenter,

@@ -33,6 +33,9 @@ public sealed record PlaceResponse(
 /// <summary>
 /// Used both in PlaceResponse.Fingerprint and PlaceFingerprintUpload.Aps, so a fetched fingerprint
 /// has the same shape as one sent back.
+/// No attributes here, so names come from the snake_case policy: PresenceP becomes "presence_p",
+/// MuRssi "mu_rssi" and SigmaRssi "sigma_rssi". A null Ssid or Channel is omitted. The type is not
+/// listed in the context but is reached through the upload and geolocate types that hold it.
 /// </summary>
 public sealed record PlaceFingerprintAp(
     string Bssid,
@@ -42,7 +45,11 @@ public sealed record PlaceFingerprintAp(
     double MuRssi,
     double SigmaRssi);
 
-/// <summary>Learned-fingerprint upload body.</summary>
+/// <summary>
+/// Learned-fingerprint upload body.
+/// Aps gets the name "aps" from the naming policy, which matches the explicit name in
+/// GeolocateRequest.
+/// </summary>
 public sealed record PlaceFingerprintUpload(PlaceFingerprintAp[] Aps);
 
 public sealed record GeolocateRequest(GeolocateAp[] Aps);

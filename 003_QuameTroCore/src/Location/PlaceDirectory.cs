@@ -67,12 +67,9 @@ internal static class PlaceDirectory
                     fingerprint,
                     null,
                     Imported: true,
-                    DistinctDays: null,
-                    DriftState: null,
-                    FixCount: 0,
+                    Drift: null,
                     Auto: place.Auto == true,
                     Shared: shared,
-                    EverRefined: true,
                     FpHash: place.FpHash,
                     Label: place.Label));
             }

@@ -1,12 +1,19 @@
+using System.CodeDom.Compiler;
+using System.Text.Json;
 using System.Text.Json.Serialization;
+using Microsoft.Data.Sqlite;
 using QuameTro.Core.Contracts;
 using QuameTro.Core.Location;
 using QuameTro.Core.Platform;
 
 namespace QuameTro.Core.Storage;
 
+// Trim/AOT-safe JSON contexts: state + entity serialization and the VPN
+// intents replay blob go through these (runtime reflection is AOT-incompatible).
+// Source-generated JsonSerializerContext.
 /// <summary>
 /// AOT-safe JSON source generator context.
+/// Source-generated serialization for local-only store types (no converters on these types).
 /// Every JSON serialization in QuameTro.Core MUST go through this context — no
 /// JsonSerializer.Serialize(obj) without a typeInfo, no JsonSerializerOptions stored for reuse
 /// with a runtime type.
