@@ -20,6 +20,7 @@ namespace QuameTro.Core.Contracts;
 /// <param name="LocationEnabled">Location samples and visits may be collected.</param>
 /// <param name="CaptureWindowTitles">Activity buckets may carry window titles.</param>
 /// <param name="CaptureBrowserDomains">Activity buckets may carry browser domains.</param>
+/// <param name="Required">The oldest agent version the server still accepts; an older agent stops tracking and asks for the update.</param>
 [GeneratedCode("QuameTro.Contracts", "0.1.0")]
 public sealed record AgentConfig(
     int SchemaVersion,
@@ -32,7 +33,11 @@ public sealed record AgentConfig(
     bool CameraEnabled = false,
     bool LocationEnabled = true,
     bool CaptureWindowTitles = false,
-    bool CaptureBrowserDomains = false);
+    bool CaptureBrowserDomains = false,
+    RequiredVersions? Required = null);
+
+/// <summary>Versions in major.minor.build form; null when the server sets no floor.</summary>
+public sealed record RequiredVersions(string? Agent);
 
 /// <summary>
 /// Per-sensor on/off booleans. Each defaults to <c>true</c> on the server

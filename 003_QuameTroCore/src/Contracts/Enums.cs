@@ -29,7 +29,11 @@ public enum LocationFlag
     LocationOverrideSuspect,
 }
 
-public enum TrackingState { Active, Paused, PendingReview, SignedOut, Uninstalled }
+/// <summary>
+/// UpdateRequired: the server asks for a newer agent, and tracking stays off until it runs.
+/// PendingReview: signed in, but the server has not yet accepted this device.
+/// </summary>
+public enum TrackingState { Active, Paused, PendingReview, UpdateRequired, SignedOut }
 
 public enum TrackingReason { User, SignedOut, SignInExpired, Uninstall }
 
@@ -39,7 +43,7 @@ public enum PermissionKind { Location, Camera }
 
 public enum PresenceResult { Present, Absent, CameraUnavailable, CollectorException }
 
-public enum IntegrityKind { VpnStarted, VpnEnded, UpdateApplied, UpdateFailed, RolledBack }
+public enum IntegrityKind { VpnStarted, VpnEnded, UpdateApplied, UpdateFailed, RolledBack, UnexpectedExit }
 
 public enum VpnKind { Cisco, Forticlient, Globalprotect, Zscaler, Tailscale, Zerotier, Wireguard, Openvpn, IpsecRas, Other }
 

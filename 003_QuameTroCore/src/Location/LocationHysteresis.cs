@@ -49,6 +49,102 @@ public sealed class LocationHysteresis
     private int _elsewhere;
     private TimeSpan? _missingSince;
     private bool _inTransit;
+    /// <summary>
+    /// When the candidate was first seen; confirmation needs ConfirmationSeconds since then.
+    /// </summary>
+    private TimeSpan _candidateSince;
+    private readonly LocationOptions _options;
+    /// <summary>How long a held place survives readings that see no Wi-Fi at all.</summary>
+    private static readonly TimeSpan LostSignalBudget = TimeSpan.FromMinutes(10);
+
+    public LocationHysteresis(LocationOptions? options = null) => _options = options ?? new LocationOptions();
+
+    /// <summary>
+    /// Folds one resolved reading, taken at monotonic time now, into the decision. The result is
+    /// the held place (ConfirmIn null; Covered when this reading itself saw it), a candidate still
+    /// waiting for confirmation (ConfirmIn is the time left), or null with nothing held. sample is
+    /// the reading rewritten to match: an unbelieved match loses its place, and a place held
+    /// through lost signal is reported without coordinates.
+    /// </summary>
+    public StableLocation? Decide(LocationResolution resolution, TimeSpan now, bool moving,
+        out LocationSampleEvent sample)
+    {
+        sample = resolution.Sample;
+        _inTransit = moving;
+        var anchor = resolution.Match?.Anchor;
+        // An override suspicion never builds a place, and neither does a reading with no match.
+        if (anchor is not null && !sample.Flags.Contains(LocationFlag.LocationOverrideSuspect))
+        {
+            _missingSince = null;
+            _elsewhere = 0;
+            if (_current?.Id == anchor.Id)
+            {
+                _current = anchor;
+                ResetCandidate();
+                return Stable(sample, anchor, resolution, true, null);
+            }
+            if (_candidate != anchor.Id)
+            {
+                _candidate = anchor.Id;
+                _confirmations = 0;
+                _candidateSince = now;
+            }
+            // Readings taken while moving are not counted, so a place passed through never holds.
+            if (!_inTransit) _confirmations++;
+            var wait = TimeSpan.FromSeconds(_options.ConfirmationSeconds) - (now - _candidateSince);
+            if (_confirmations >= 2 && wait <= TimeSpan.Zero)
+            {
+                _previousPlace = _current?.Id ?? _previousPlace;
+                _current = anchor;
+                ResetCandidate();
+                return Stable(sample, anchor, resolution, true, null);
+            }
+            // A match to another place counts against the one held, as leaving it does; until the
+            // held place is let go, it is what the reading reports.
+            if (_current is { } previous && ++_elsewhere < 2)
+            {
+                sample = HoldPlace(sample, previous);
+                return Stable(sample, previous, resolution, false, null);
+            }
+            if (_current is not null) Release();
+            sample = ClearPlace(sample, LocationVerdict.Elsewhere);
+            return Stable(sample, anchor, resolution, false, wait > TimeSpan.Zero ? wait : TimeSpan.FromSeconds(_options.ConfirmationSeconds));
+        }
+        // Re-entry from elsewhere starts over.
+        ResetCandidate();
+        if (_current is not { } held) return null;
+        if (sample.Verdict is LocationVerdict.Unknown or LocationVerdict.NoWifi && !sample.Flags.Contains(LocationFlag.LocationOverrideSuspect))
+        {
+            // No Wi-Fi at all: the place is kept until the lost-signal budget runs out.
+            _missingSince ??= now;
+            if (now - _missingSince.Value <= LostSignalBudget)
+            {
+                sample = HoldPlace(sample, held);
+                return Stable(sample, held, resolution, false, null);
+            }
+        }
+        else if (++_elsewhere < 2)
+        {
+            // One reading elsewhere is not yet leaving; the next one is.
+            sample = HoldPlace(sample, held);
+            return Stable(sample, held, resolution, false, null);
+        }
+        Release();
+        return null;
+    }
+
+    private static StableLocation Stable(LocationSampleEvent sample, PlaceAnchor anchor, LocationResolution resolution,
+        bool covered, TimeSpan? confirmIn) =>
+        new(sample, anchor, resolution.Fix ?? anchor.Coordinates, resolution.Label ?? anchor.Label ?? anchor.Name, covered, confirmIn);
+
+    /// <summary>Leaving a place asks again: the next match of it is a fresh candidate.</summary>
+    private void Release()
+    {
+        _previousPlace = _current?.Id ?? _previousPlace;
+        _current = null;
+        _missingSince = null;
+        _elsewhere = 0;
+    }
 
     /// <summary>
     /// Hands the decision an anchor carrying memory it forgot. The matcher

@@ -21,6 +21,27 @@ public sealed class VisitTracker
         }
     }
 
+    /// <summary>
+    /// Opens a visit for a held place or extends the open one, and returns the visit that ended
+    /// when the place changed or was let go. A candidate still waiting for confirmation is not a
+    /// visit.
+    /// </summary>
+    public VisitRecord? Observe(StableLocation? location, DateTimeOffset timestamp)
+    {
+        if (location is not { ConfirmIn: null }) return Close(timestamp);
+        var closed = _visit is { } open && !SameLocation(open, location) ? Close(timestamp) : null;
+        var visit = _visit ??= new ActiveVisit(location.Anchor, timestamp);
+        // Time between two covered readings counts as covered.
+        if (visit.LastCovered && timestamp > visit.LastSeen) visit.Covered += timestamp - visit.LastSeen;
+        if (timestamp > visit.LastSeen) visit.LastSeen = timestamp;
+        visit.LastCovered = location.Covered;
+        visit.TierCounts[(int)location.Sample.Tier]++;
+        if (location.Covered && location.Sample.Confidence > visit.Confidence) visit.Confidence = location.Sample.Confidence;
+        visit.Fix ??= location.Fix;
+        visit.Label ??= location.Label;
+        return closed;
+    }
+
     public VisitRecord? Close(DateTimeOffset timestamp)
     {
         if (_visit is not { } visit)

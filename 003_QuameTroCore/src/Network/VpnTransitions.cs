@@ -108,7 +108,7 @@ public static class VpnClassifier
         }
 
         if (Has(text, "expressvpn", "nordvpn", "protonvpn", "proton vpn", "surfshark", "mullvad", "tunnelbear", "cyberghost", "private internet access", "windscribe", "softether", "sonicwall", "pulse secure", "ivanti secure", "checkpoint vpn", "check point virtual", "juniper networks virtual", "vpn", "secure tunnel")
-            || adapter.Type == AdapterType.Tunnel)
+            || adapter.Type is AdapterType.VpnTunnel or AdapterType.Vpn)
         {
             return VpnKind.Other;
         }

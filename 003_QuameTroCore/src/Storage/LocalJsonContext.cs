@@ -30,6 +30,7 @@ namespace QuameTro.Core.Storage;
 [JsonSerializable(typeof(CandidateAp))]
 [JsonSerializable(typeof(CandidateAp[]))]
 [JsonSerializable(typeof(DriftState))]
+[JsonSerializable(typeof(GeoCacheEntry))]
 [JsonSerializable(typeof(GeoFix))]
 [JsonSerializable(typeof(GeoFix?))]
 [JsonSerializable(typeof(GeolocatorReading))]
@@ -37,6 +38,8 @@ namespace QuameTro.Core.Storage;
 [JsonSerializable(typeof(LocationContext))]
 [JsonSerializable(typeof(NetworkAdapter))]
 [JsonSerializable(typeof(NetworkSnapshot))]
+[JsonSerializable(typeof(PlaceAnchor))]
+[JsonSerializable(typeof(PlaceChange))]
 [JsonSerializable(typeof(PlaceLearningAttempt))]
 [JsonSerializable(typeof(PlaceLearningAttempt[]))]
 [JsonSerializable(typeof(PowerSessionSnapshot))]
@@ -64,7 +67,6 @@ namespace QuameTro.Core.Storage;
 [JsonSerializable(typeof(string[]))]
 [JsonSourceGenerationOptions(
     DefaultBufferSize = 4096,
-    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingDefault,
     GenerationMode = JsonSourceGenerationMode.Default,
     PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
 internal partial class LocalJsonContext : JsonSerializerContext;
