@@ -1,0 +1,54 @@
+/*
+ * The stand-in's memory: the people who signed in with the development login, the bearer tokens
+ * it issued to them, and what each one's agents sent (devices, events, places and fingerprints).
+ * Nothing is written to disk, so a restart forgets everything and agents sign in again.
+ */
+using System.Buffers.Text;
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using QuameTro.Core.Contracts;
+
+namespace QuameTro.Server.Stub;
+
+/// <summary>
+/// One person, keyed by email. The collections are guarded by locking the user, since one person's
+/// agents may call at the same time.
+/// </summary>
+internal sealed class StubUser(string email)
+{
+    public Guid Id { get; } = Guid.NewGuid();
+    public string Email { get; } = email;
+    /// <summary>The last non-blank name sent at login, or null.</summary>
+    public string? Name { get; set; }
+    public Dictionary<Guid, DeviceRegistration> Devices { get; } = [];
+    /// <summary>Accepted events by id; an id found here makes a later copy a duplicate.</summary>
+    public Dictionary<Guid, AgentEvent> Events { get; } = [];
+    /// <summary>Places as returned to the agent; an uploaded fingerprint is kept in Fingerprint.</summary>
+    public Dictionary<Guid, PlaceResponse> Places { get; } = [];
+}
+
+/// <summary>Users by email (case-insensitive) and the tokens issued to them.</summary>
+internal sealed class Accounts
+{
+    private readonly ConcurrentDictionary<string, StubUser> _users = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, (StubUser User, DateTimeOffset ExpiresAt)> _tokens = new(StringComparer.Ordinal);
+
+    /// <summary>Creates the user on first login and returns a fresh random token valid for lifetime.</summary>
+    public string SignIn(string email, string? name, TimeSpan lifetime)
+    {
+        var user = _users.GetOrAdd(email, key => new StubUser(key));
+        if (!string.IsNullOrWhiteSpace(name)) user.Name = name.Trim();
+        var token = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
+        _tokens[token] = (user, DateTimeOffset.UtcNow + lifetime);
+        return token;
+    }
+
+    /// <summary>The owner of a token this stand-in issued, or null when it is unknown or expired.</summary>
+    public StubUser? Find(string token)
+    {
+        if (!_tokens.TryGetValue(token, out var session)) return null;
+        if (session.ExpiresAt > DateTimeOffset.UtcNow) return session.User;
+        _tokens.TryRemove(token, out _);
+        return null;
+    }
+}
