@@ -54,17 +54,4 @@ public class LocationResolverTests
         new WifiScan([.. aps], WifiRadioState.Available), new NetworkSnapshot([], "wifi"), new VpnSnapshot([], false),
         new GeolocatorReading(GeolocatorStatus.Unavailable, null), null, false, true, "UTC", 0,
         new NetworkResponse("192.0.2.10", false, false));
-
-    private sealed class FakeLocationApi : ILocationApi
-    {
-        public readonly List<GeolocateRequest> Requests = [];
-
-        public Task<GeolocateResponse> GeolocateAsync(GeolocateRequest request, CancellationToken cancellationToken = default)
-        {
-            Requests.Add(request);
-            return Task.FromResult(new GeolocateResponse(52.37, 4.89, 120, "Town"));
-        }
-
-        public Task<NetworkResponse> GetNetworkAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-    }
 }

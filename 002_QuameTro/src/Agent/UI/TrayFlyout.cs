@@ -40,7 +40,7 @@ internal sealed class TrayFlyout : WinForms.Form, WinForms.IMessageFilter
     private const int WidthDip = 352;
     private const int WmXButtonDown = 0x020B;
     private const int WmSettingChange = 0x001A;
-    private const int WmDwmColorizationColorChanged = 0x031E;
+    private const int WmDwmColorizationColorChanged = 0x0320;
 
     /// <summary>
     /// Returns the icon's current screen rectangle, or null. Every layout falls back to
