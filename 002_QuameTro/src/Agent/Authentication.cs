@@ -77,6 +77,24 @@ internal sealed class Authentication(HttpClient http, Settings settings)
         return config;
     }
 
+    /// <summary>
+    /// The config for an automatic sign-in. When the server cannot be reached (see
+    /// ServerUnreachable) the config saved with the last session stands in, so that session can
+    /// still be resumed, and Reachable is false so that no prompt follows.
+    /// </summary>
+    public async Task<(AuthConfig Config, bool Reachable)> GetAutomaticConfigAsync(CancellationToken token)
+    {
+        try
+        {
+            return (await GetConfigAsync(token).ConfigureAwait(false), true);
+        }
+        catch (Exception ex) when (ServerUnreachable(ex, token) && ReadResume() is { } resume)
+        {
+            DiagnosticLog.Write("auth-config", ex);
+            return (resume.Config, false);
+        }
+    }
+
     private ResumeIdentity? ReadResume()
     {
         try
@@ -132,7 +150,7 @@ internal sealed class Authentication(HttpClient http, Settings settings)
         }
         // Dev-auth has no token cache, so without a matching record the result is null and the
         // user has to enter an email.
-        if (config.Mode == AuthMode.DevAuth)
+        if (config.Mode == AuthMode.Development)
         {
             return resume is null ? null :
                 await SignInDevAsync(config, resume.Account, token).ConfigureAwait(false);

@@ -591,7 +591,7 @@ internal sealed class TrayApplication : ApplicationContext
         {
             // Only browser mode records the cancellation as a status message. Other modes leave
             // the status to the finally block in TryInteractiveAsync.
-            if (config.Mode == AuthMode.Browser)
+            if (_preferBrowserOnRecovery)
                 NoteSignInFailure(new SignInException("Microsoft sign-in was cancelled. Tracking is off until you sign in.", null), false);
         }
         finally
@@ -718,7 +718,7 @@ internal sealed class TrayApplication : ApplicationContext
         _expired = null;
         // A persistent sign-in can only have ended in a Microsoft surface, which the user may
         // sever at the browser: that host must re-authenticate through one, not loop here.
-        _preferBrowserOnRecovery = expired.Session.Config.Mode == AuthMode.Browser;
+        _preferBrowserOnRecovery = expired.Session.Browser;
         await StopRuntimeAsync(true, expired.LostAt).ConfigureAwait(true);
         // A pending permission balloon takes priority, so the expiry notice does not replace it.
         if (_permissionBalloonAction is null)
