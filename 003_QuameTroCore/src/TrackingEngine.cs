@@ -302,9 +302,10 @@ public sealed class TrackingEngine : IAsyncDisposable
         if (_probes.Permissions?.Read() is not { } permissions) return;
         lock (_gate)
         {
+            // Only a refusal is missing; an access Windows cannot report is not held against it.
             PermissionKind[] missing = [
-                .. _config.LocationEnabled && permissions.Location != PermissionAccess.Allowed ? [PermissionKind.Location] : Array.Empty<PermissionKind>(),
-                .. _config.CameraEnabled && permissions.Camera != PermissionAccess.Allowed ? [PermissionKind.Camera] : Array.Empty<PermissionKind>()];
+                .. _config.LocationEnabled && Refused(permissions.Location) ? [PermissionKind.Location] : Array.Empty<PermissionKind>(),
+                .. _config.CameraEnabled && Refused(permissions.Camera) ? [PermissionKind.Camera] : Array.Empty<PermissionKind>()];
             if (!missing.SequenceEqual(_missing))
             {
                 _missing = missing;
@@ -313,6 +314,8 @@ public sealed class TrackingEngine : IAsyncDisposable
             _locationOff = permissions.Location == PermissionAccess.DeniedBySystem;
         }
     }
+
+    private static bool Refused(PermissionAccess access) => access is PermissionAccess.DeniedByUser or PermissionAccess.DeniedBySystem;
 
     private PermissionKind[]? Missing => _missing.Length > 0 ? _missing : null;
 

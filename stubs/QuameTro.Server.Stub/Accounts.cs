@@ -1,7 +1,9 @@
 /*
  * The stand-in's memory: the people who signed in with the development login, the bearer tokens
  * it issued to them, and what each one's agents sent (devices, events, places and fingerprints).
- * Nothing is written to disk, so a restart forgets everything and agents sign in again.
+ * Nothing is written to disk, so a restart forgets everything and agents sign in again; a device
+ * an agent registered before the restart is adopted when it next calls, as a server that kept it
+ * would know it.
  */
 using System.Buffers.Text;
 using System.Collections.Concurrent;
@@ -25,6 +27,10 @@ internal sealed class StubUser(string email)
     public Dictionary<Guid, AgentEvent> Events { get; } = [];
     /// <summary>Places as returned to the agent; an uploaded fingerprint is kept in Fingerprint.</summary>
     public Dictionary<Guid, PlaceResponse> Places { get; } = [];
+
+    /// <summary>Takes a device id this stand-in has not seen as this user's; true when it was new.</summary>
+    public bool Adopt(Guid deviceId) => Devices.TryAdd(deviceId,
+        new DeviceRegistration(deviceId, "", "", "", DeviceArchitecture.Unknown, null, null, null, null));
 }
 
 /// <summary>Users by email (case-insensitive) and the tokens issued to them.</summary>

@@ -75,6 +75,7 @@ var signedIn = app.MapGroup("/api/v1").AddEndpointFilter(async (invocation, next
     return await next(invocation);
 });
 var agent = signedIn.MapGroup("/agent");
+agent.MapReleases(settings);
 
 signedIn.MapGet("/me", (HttpContext context) =>
 {
@@ -95,11 +96,9 @@ agent.MapPost("/devices/register", async (HttpContext context) =>
 agent.MapGet("/config", (HttpContext context, [FromQuery(Name = "device_id")] Guid? deviceId) =>
 {
     var user = Caller(context);
-    bool known;
-    lock (user) known = deviceId is not { } id || user.Devices.ContainsKey(id);
-    return known
-        ? Reply(context, agentConfig, wire.AgentConfig, user.Email)
-        : Refuse(context, StatusCodes.Status404NotFound, $"{user.Email} has no device {Short(deviceId!.Value)}");
+    bool adopted;
+    lock (user) adopted = deviceId is { } id && user.Adopt(id);
+    return Reply(context, agentConfig, wire.AgentConfig, user.Email + (adopted ? $" adopted device {Short(deviceId!.Value)}" : ""));
 });
 
 agent.MapPost("/events/batch", async (HttpContext context) =>
@@ -113,10 +112,10 @@ agent.MapPost("/events/batch", async (HttpContext context) =>
     lock (user)
     {
         // The counts add up to the batch length, as OutboxSync checks: each event is counted once.
-        var known = user.Devices.ContainsKey(batch.DeviceId);
+        user.Adopt(batch.DeviceId);
         foreach (var item in events)
         {
-            var reason = !known ? "unknown_device" : item.Id == Guid.Empty ? "missing_id" : item.Ts > future ? "future_timestamp" : null;
+            var reason = item.Id == Guid.Empty ? "missing_id" : item.Ts > future ? "future_timestamp" : null;
             if (reason is not null) rejected.Add(new(item.Id, reason));
             else if (user.Events.TryAdd(item.Id, item)) accepted++;
             else duplicates++;

@@ -97,6 +97,7 @@ internal static partial class Program
         BundleManifest bundle, string installed, CancellationToken token)
     {
         BundleTransaction transaction = BundleStore();
+        bool prepared = false;
         try
         {
             // A leftover work tree is checked entry by entry before the recursive delete. Any
@@ -141,6 +142,7 @@ internal static partial class Program
                     TrustedPaths.CheckFile(file);
             }
             transaction.Prepare(installed, bundle);
+            prepared = true;
             // Without force, QuiesceAsync throws if agents are still running after 25 seconds. At
             // this point that failure reaches the catch, and the catch then recovers from the
             // journal.
@@ -167,11 +169,12 @@ internal static partial class Program
         catch (Exception exception)
         {
             Log("bundle-install", exception);
-            // With no journal file, the failure is recorded only as a staging failure and agent
-            // launch is unblocked. An exception thrown inside recovery leaves this method.
+            // With no journal file before Prepare, the failure is recorded only as a staging
+            // failure and agent launch is unblocked. With none after it, recovery has already
+            // recorded the outcome. An exception thrown inside recovery leaves this method.
             if (File.Exists(BundleJournalPath))
                 await RecoverBundleAsync();
-            else
+            else if (!prepared)
             {
                 Record(new IntegrityEvent(Guid.NewGuid(), DateTimeOffset.UtcNow,
                     IntegrityKind.UpdateFailed,

@@ -1,7 +1,9 @@
 /*
- * The agent's entry point and the one fact about its own install that several parts gate on:
- * whether it runs as the managed install the maintenance program launches.
+ * The agent's entry point, and the one fact about its own install that several parts gate on:
+ * whether it runs as the managed install the maintenance program launches. Main runs the tray on
+ * this STA thread until a stop path ends its message loop.
  */
+using QuameTro.Agent.UI;
 using QuameTro.Managed;
 
 namespace QuameTro.Agent;
@@ -14,4 +16,15 @@ internal static class Program
     /// </summary>
     public static bool IsManagedInstall { get; } = string.Equals(Environment.ProcessPath,
         Path.Combine(ManagedFiles.InstallRoot, "QuameTro.Agent.exe"), StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>The flyout measures each monitor's DPI itself, so the process is per-monitor aware.</summary>
+    [STAThread]
+    private static void Main()
+    {
+        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        using var tray = new TrayApplication(new SessionLifetime());
+        Application.Run(tray);
+    }
 }

@@ -56,6 +56,22 @@ public sealed class LocalStore
 
     public void Enqueue(params AgentEvent[] events) => Write(transaction => Insert(transaction, events, false));
 
+    /// <summary>
+    /// Queues an event that may be offered again, such as one read from a file that stays on
+    /// disk: only the first offer of an id is queued, for as long as the store lives.
+    /// </summary>
+    public bool EnqueueOnce(AgentEvent item)
+    {
+        var queued = false;
+        Write(transaction =>
+        {
+            using var command = Command(transaction.Connection!, transaction,
+                "INSERT OR IGNORE INTO records VALUES($account, 'imported', $key, '')", ("$key", item.Id.ToString("D")));
+            if (queued = command.ExecuteNonQuery() == 1) Insert(transaction, [item], false);
+        });
+        return queued;
+    }
+
     /// <summary>Queues an answer to a locate_now command; OutboxSync sends these before anything else.</summary>
     public void EnqueueLocate(AgentEvent result) => Write(transaction => Insert(transaction, [result], true));
 

@@ -62,7 +62,7 @@ internal sealed class WifiScanner : IWifiScanner
             .ToArray();
         if (interfaces.Length == 0 && adapters.Length == 0)
         {
-            return new WifiScan([], WifiRadioState.Unavailable);
+            return new WifiScan([], WifiRadioState.NoAdapter);
         }
         // On Windows builds 10.0.26100 and later, disabled location access returns an empty
         // LocationDisabled scan before any radio is queried.
@@ -72,7 +72,7 @@ internal sealed class WifiScanner : IWifiScanner
             return new WifiScan(
                 [],
                 WifiRadioState.Unknown,
-                LocationDisabled: true);
+                AccessDenied: true);
         }
         if (purpose == WifiScanPurpose.Enrollment)
         {
@@ -141,7 +141,7 @@ internal sealed class WifiScanner : IWifiScanner
                 // cached lists of the others are still read.
                 if (active.AccessDenied && (enrollmentRequested || available.Count == 1))
                 {
-                    return new WifiScan([], radio, LocationDisabled: true);
+                    return new WifiScan([], radio, AccessDenied: true);
                 }
             }
             foreach (var iface in available)
@@ -157,7 +157,7 @@ internal sealed class WifiScanner : IWifiScanner
         // A denial with nothing gathered is reported as location disabled.
         if (scanDenied && access.Count == 0)
         {
-            return new WifiScan([], radio, LocationDisabled: true);
+            return new WifiScan([], radio, AccessDenied: true);
         }
         var observed = WifiFingerprint.Normalize(access);
         // Two or fewer normalized access points count as unreliable, but a denial suppresses the
@@ -190,9 +190,9 @@ internal sealed class WifiScanner : IWifiScanner
             radio,
             AdapterId: selected.Id == Guid.Empty ? null : selected.Id,
             Connected: selected.Connected,
-            Mac: mac,
-            Channel: selectedChannel,
-            LocationDisabled: false);
+            AdapterMac: mac,
+            ConnectedChannel: selectedChannel,
+            AccessDenied: false);
         }
         finally
         {
@@ -216,7 +216,7 @@ internal sealed class WifiScanner : IWifiScanner
                 item => item.Id == id);
             if (selected.Id == Guid.Empty)
             {
-                return new WifiScan([], WifiRadioState.Unavailable);
+                return new WifiScan([], WifiRadioState.NoAdapter);
             }
             return new WifiScan(
                 [],

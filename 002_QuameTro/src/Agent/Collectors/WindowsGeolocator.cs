@@ -40,7 +40,7 @@ internal sealed class WindowsGeolocator : IGeolocatorProbe
         if (locations != PermissionAccess.Allowed)
         {
             return new(locations == PermissionAccess.DeniedByUser ?
-                    Core.Contracts.GeolocatorStatus.PermissionDenied :
+                    Core.Contracts.GeolocatorStatus.Denied :
                     Core.Contracts.GeolocatorStatus.Unavailable, null);
         }
 
@@ -91,7 +91,7 @@ internal sealed class WindowsGeolocator : IGeolocatorProbe
             // see the denial.
             _shadow = null;
             _permissions.ReportLocationDenied();
-            return new(Core.Contracts.GeolocatorStatus.PermissionDenied, null);
+            return new(Core.Contracts.GeolocatorStatus.Denied, null);
         }
         catch (Exception ex) when (!token.IsCancellationRequested)
         {

@@ -31,6 +31,11 @@ internal sealed partial class WindowsNetwork : INetworkProbe, IDisposable
         SetLastError = false)]
     private static partial uint CancelMibChangeNotify2(nint handle);
 
+    // DllImport, as the source generator does not marshal delegates.
+    [DllImport("iphlpapi.dll")]
+    private static extern uint NotifyRouteChange2(ushort family, RouteChangedCallback callback,
+        nint context, byte initialNotification, out nint handle);
+
     /// <summary>
     /// This handle stays open for the object's lifetime to receive WLAN notifications. ReadAsync
     /// opens its own short-lived handle for queries.
