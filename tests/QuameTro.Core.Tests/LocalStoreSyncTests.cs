@@ -150,11 +150,15 @@ public sealed class LocalStoreSyncTests : IDisposable
         var stale = new GeoCacheEntry("a", new GeoFix(52, 4, 50, _clock.UtcNow), "Town", []);
         _store.SaveGeoCache(stale);
         _store.SaveGeoCache(stale with { ClusterKey = "b", Fix = stale.Fix with { Timestamp = _clock.UtcNow + GeoCache.Ttl } });
+        // A maintenance event file stays on disk and is offered on every import.
+        var imported = new IntegrityEvent(Guid.NewGuid(), _clock.UtcNow, IntegrityKind.UpdateApplied, "1.0.0 -> 1.0.1");
+        Assert.True(_store.EnqueueOnce(imported));
 
         var reopened = new LocalStore(DatabasePath, "https://ethos.test|" + Guid.Empty.ToString("D"));
         Assert.Equal(id, reopened.GetOrCreateDeviceId());
         Assert.Equal(TrackingState.Paused, reopened.ReadTrackingState());
-        Assert.Equal(1, reopened.QueueDepth());
+        Assert.False(reopened.EnqueueOnce(imported));
+        Assert.Equal(2, reopened.QueueDepth());
         // A false that differs from the constructor default reads back as false.
         Assert.False(Assert.Single(reopened.ReadAnchors()).AgentOnly);
         Assert.Equal("b", Assert.Single(reopened.ReadGeoCache()).ClusterKey);
@@ -162,6 +166,7 @@ public sealed class LocalStoreSyncTests : IDisposable
         Assert.NotEqual(id, other.GetOrCreateDeviceId());
         Assert.Null(other.ReadTrackingState());
         Assert.Equal(0, other.QueueDepth());
+        Assert.True(other.EnqueueOnce(imported));
         Assert.Empty(other.ReadAnchors());
     }
 
