@@ -65,9 +65,9 @@ public sealed class LocalStore
         var queued = false;
         Write(transaction =>
         {
-            using var command = Command(transaction.Connection!, transaction,
-                "INSERT OR IGNORE INTO records VALUES($account, 'imported', $key, '')", ("$key", item.Id.ToString("D")));
-            if (queued = command.ExecuteNonQuery() == 1) Insert(transaction, [item], false);
+            queued = Execute(transaction.Connection!, transaction,
+                "INSERT OR IGNORE INTO records VALUES($account, 'imported', $key, '')", ("$key", item.Id.ToString("D"))) == 1;
+            if (queued) Insert(transaction, [item], false);
         });
         return queued;
     }
@@ -261,10 +261,11 @@ public sealed class LocalStore
         return (long)command.ExecuteScalar()!;
     }
 
-    private void Execute(SqliteConnection connection, SqliteTransaction? transaction, string sql, params (string Name, object? Value)[] values)
+    /// <summary>Returns the number of rows the statement changed.</summary>
+    private int Execute(SqliteConnection connection, SqliteTransaction? transaction, string sql, params (string Name, object? Value)[] values)
     {
         using var command = Command(connection, transaction, sql, values);
-        command.ExecuteNonQuery();
+        return command.ExecuteNonQuery();
     }
 
     /// <summary>Every command carries the account; a null value is bound as SQL NULL.</summary>
