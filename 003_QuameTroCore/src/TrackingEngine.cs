@@ -51,7 +51,7 @@ public sealed class TrackingEngine : IAsyncDisposable
     private Task _loops = Task.CompletedTask;
 
     private TrackingState _state;
-    private AgentConfig _config = new(1, false, null, null, null, null);
+    private AgentConfig _config;
     private Bucket? _bucket;
     private TimeSpan? _lastTick;
     private DateTimeOffset? _lastWall;
@@ -95,11 +95,14 @@ public sealed class TrackingEngine : IAsyncDisposable
         if (probes.Wifi is { } wifi)
             _learner = new AutomaticPlaceLearner(wifi, clock, new FingerprintBuilder(options.Location?.Matcher), store);
         _started = clock.MonotonicNow;
-        // A device this account has never used waits for the server; a pause outlives a restart.
+        _config = options.Config ?? new(1, false, null, null, null, null);
+        // A device this account has never used waits for the server; a pause and a required update
+        // outlive a restart.
         _state = store.ReadTrackingState() switch
         {
             null => TrackingState.PendingReview,
             TrackingState.Paused => TrackingState.Paused,
+            TrackingState.UpdateRequired => TrackingState.UpdateRequired,
             _ => TrackingState.Active,
         };
         _shadow = store.ReadShadowHistory();
@@ -222,7 +225,13 @@ public sealed class TrackingEngine : IAsyncDisposable
             try
             {
                 if (wake is null) await _clock.DelayAsync(wait, token).ConfigureAwait(false);
-                else await Task.WhenAny(_clock.DelayAsync(wait, token).AsTask(), wake.WaitAsync(token)).ConfigureAwait(false);
+                else
+                {
+                    // The side that loses is cancelled, so a wait that lost takes no later release.
+                    using var race = CancellationTokenSource.CreateLinkedTokenSource(token);
+                    await Task.WhenAny(_clock.DelayAsync(wait, race.Token).AsTask(), wake.WaitAsync(race.Token)).ConfigureAwait(false);
+                    race.Cancel();
+                }
             }
             catch (OperationCanceledException) { return; }
         }
@@ -468,9 +477,12 @@ public sealed class TrackingEngine : IAsyncDisposable
             .ConfigureAwait(false);
         if (resolution.CacheWrite is { } entry) _store.SaveGeoCache(entry);
         if (resolution.ShadowHistory is { } shadow) _store.SaveShadowHistory(_shadow = shadow);
-        var stable = _hysteresis.Decide(resolution, _clock.MonotonicNow, gnss?.SpeedMps > 2, out var sample);
         lock (_gate)
         {
+            // A held place the library has since renamed, re-kinded or removed is asked again.
+            if (_place is { } held && !anchors.Any(anchor => anchor.Id == held.Id && anchor.Name == held.Name && anchor.Kind == held.Kind))
+                _hysteresis.Reset();
+            var stable = _hysteresis.Decide(resolution, _clock.MonotonicNow, gnss?.SpeedMps > 2, out var sample);
             if (command is not null)
             {
                 _store.EnqueueLocate(sample with { RequestId = command.Id });
@@ -550,8 +562,11 @@ public sealed class TrackingEngine : IAsyncDisposable
                 seen.RssiSum / (double)seen.Seen)).ToArray();
             var missingCore = anchor.Fingerprint.Any(ap => ap.PresenceP >= .8 &&
                 !observations.Any(seen => seen.AccessPoint.Bssid == ap.Bssid && seen.ObservedFraction >= .5));
-            _store.SaveAnchor(_drift.ObserveVisit(anchor, observations, now, missingCore,
-                closed.Event.MaxConfidence >= Confidence.Solid, (int)(now.ToUnixTimeSeconds() / 604_800)));
+            var drifted = _drift.ObserveVisit(anchor, observations, now, missingCore,
+                closed.Event.MaxConfidence >= Confidence.Solid, (int)(now.ToUnixTimeSeconds() / 604_800));
+            _store.SaveAnchor(drifted);
+            // A place still held after its visit ended (pause, sign-out) carries its new drift.
+            _hysteresis.RefreshAnchor(drifted);
         }
         _visitAps = new(StringComparer.Ordinal);
         _visitScans = 0;

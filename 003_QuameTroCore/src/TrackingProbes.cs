@@ -1,4 +1,5 @@
 using System;
+using QuameTro.Core.Contracts;
 using QuameTro.Core.Location;
 using QuameTro.Core.Platform;
 
@@ -20,7 +21,8 @@ public sealed record TrackingProbes(
     IGnssProbe? Gnss = null);
 
 /// <summary>
-/// Optional tracking tuning: timezones, location options and tolerances.
+/// Optional tracking tuning: timezones, location options and tolerances. Config is what collection
+/// follows until the server's first config arrives; a host lays its machine policy over it.
 /// </summary>
 public sealed record TrackingOptions(
     TimeZoneInfo? OrgTimeZone = null,
@@ -28,4 +30,5 @@ public sealed record TrackingOptions(
     LocationOptions? Location = null,
     int InjectedToleranceSeconds = 3,
     int ClockJumpSeconds = 60,
-    bool? UnexpectedProcessExit = null);
+    bool? UnexpectedProcessExit = null,
+    AgentConfig? Config = null);

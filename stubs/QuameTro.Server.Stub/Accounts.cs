@@ -1,13 +1,15 @@
 /*
  * The stand-in's memory: the people who signed in with the development login, the bearer tokens
  * it issued to them, and what each one's agents sent (devices, events, places and fingerprints).
- * Nothing is written to disk, so a restart forgets everything and agents sign in again; a device
+ * Nothing is written to disk, so a restart forgets what was sent and agents sign in again; a
+ * person's id comes from the email, so the same person is the same after a restart, and a device
  * an agent registered before the restart is adopted when it next calls, as a server that kept it
  * would know it.
  */
 using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
+using System.Text;
 using QuameTro.Core.Contracts;
 
 namespace QuameTro.Server.Stub;
@@ -18,7 +20,7 @@ namespace QuameTro.Server.Stub;
 /// </summary>
 internal sealed class StubUser(string email)
 {
-    public Guid Id { get; } = Guid.NewGuid();
+    public Guid Id { get; } = new(SHA256.HashData(Encoding.UTF8.GetBytes(email.ToLowerInvariant()))[..16]);
     public string Email { get; } = email;
     /// <summary>The last non-blank name sent at login, or null.</summary>
     public string? Name { get; set; }

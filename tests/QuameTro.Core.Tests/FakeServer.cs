@@ -44,8 +44,6 @@ internal sealed class FakeServer : ISyncApi, IPlaceApi
 
     public Task<PlaceResponse[]> GetPlacesAsync(CancellationToken cancellationToken = default) => Task.FromResult(Directory);
 
-    public Task DeletePlaceAsync(Guid placeId, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-
     public Task PutPlaceFingerprintAsync(Guid placeId, PlaceFingerprintUpload fingerprint, CancellationToken cancellationToken = default)
     {
         Fingerprints.Add((placeId, fingerprint));

@@ -25,9 +25,10 @@ public sealed class TrackingEngineTests : IDisposable
 
     public void Dispose() => Directory.Delete(_directory, true);
 
-    private TrackingEngine Engine(TrackingProbes? probes = null, IClock? clock = null) =>
+    private TrackingEngine Engine(TrackingProbes? probes = null, IClock? clock = null, AgentConfig? config = null) =>
         new(probes ?? new TrackingProbes(_wifi, _foreground, null, null, null, null, null, null),
-            new TrackingOptions(TimeZoneInfo.Utc, TimeZoneInfo.Utc), _store, _sync, new FakeLocationApi(), clock ?? _clock, "1.0.0");
+            new TrackingOptions(TimeZoneInfo.Utc, TimeZoneInfo.Utc, Config: config), _store, _sync, new FakeLocationApi(),
+            clock ?? _clock, "1.0.0");
 
     /// <summary>An engine whose first sync has linked the device, after one tick that starts the clock.</summary>
     private async Task<TrackingEngine> LinkedAsync()
@@ -45,6 +46,24 @@ public sealed class TrackingEngineTests : IDisposable
             _clock.Advance(TimeSpan.FromSeconds(1));
             await engine.ActivityTickAsync(default);
         }
+    }
+
+    /// <summary>A linked engine that sees the Wi-Fi of a stored place, Desk.</summary>
+    private async Task<(TrackingEngine Engine, PlaceAnchor Desk)> AtDeskAsync()
+    {
+        var desk = new FingerprintBuilder().Build("Desk", PlaceKind.Client,
+            Enumerable.Repeat(FakeWifi.Scan(1, 10), 15).ToArray(), _clock.UtcNow);
+        _store.SaveAnchor(desk);
+        var engine = await LinkedAsync();
+        _wifi.Next = FakeWifi.Scan(1, 10);
+        return (engine, desk);
+    }
+
+    private static async Task UntilAsync(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!condition() && DateTime.UtcNow < deadline) await Task.Delay(20);
+        Assert.True(condition());
     }
 
     private AgentEvent[] Queued => [.. _store.ReadUploadOutbox(500, DateTimeOffset.MaxValue).Select(row => row.Event)];
@@ -94,6 +113,8 @@ public sealed class TrackingEngineTests : IDisposable
         await engine.SyncPassAsync(default);
         Assert.Equal(TrackingState.UpdateRequired, engine.Status.State);
         Assert.False(engine.Status.Collecting);
+        // It outlives a restart too, so an agent that starts offline does not collect.
+        Assert.Equal(TrackingState.UpdateRequired, Engine().Status.State);
 
         // Expiry signs out once, stamped with the time sign-in was lost, however often it is reported.
         var lost = _clock.UtcNow.AddSeconds(-30);
@@ -109,11 +130,7 @@ public sealed class TrackingEngineTests : IDisposable
     [Fact]
     public async Task AMatchingScanIsHeldAfterConfirmationAndItsVisitClosesWhenThePlaceIsLeft()
     {
-        var desk = new FingerprintBuilder().Build("Desk", PlaceKind.Client,
-            Enumerable.Repeat(FakeWifi.Scan(1, 10), 15).ToArray(), _clock.UtcNow);
-        _store.SaveAnchor(desk);
-        var engine = await LinkedAsync();
-        _wifi.Next = FakeWifi.Scan(1, 10);
+        var (engine, desk) = await AtDeskAsync();
 
         // The first sighting is only a candidate, and the engine asks to look again when it can confirm.
         Assert.Equal(TimeSpan.FromSeconds(120), await engine.LocationPassAsync(default));
@@ -138,6 +155,51 @@ public sealed class TrackingEngineTests : IDisposable
         Assert.Equal(Confidence.Solid, visit.MaxConfidence);
         // The visit's readings refresh the stored fingerprint.
         Assert.NotNull(Assert.Single(_store.ReadAnchors()).Drift);
+    }
+
+    [Fact]
+    public async Task AHeldPlaceTheLibraryRenamesIsConfirmedAgain()
+    {
+        var (engine, desk) = await AtDeskAsync();
+        await engine.LocationPassAsync(default);
+        _clock.Advance(TimeSpan.FromSeconds(120));
+        await engine.LocationPassAsync(default);
+        Assert.Equal("Desk", engine.Status.CurrentPlace?.Name);
+
+        _server.Directory = [new PlaceResponse(desk.Id, "Front desk", PlaceKind.Client, 10, 10, Confidence.Solid, desk.CreatedAt)];
+        _clock.Advance(TimeSpan.FromMinutes(5));
+        await engine.SyncPassAsync(default);
+        await engine.LocationPassAsync(default);
+
+        Assert.Null(engine.Status.CurrentPlace);
+        Assert.Equal(desk.Id, Assert.Single(Queued.OfType<VisitEvent>()).PlaceId);
+    }
+
+    [Fact]
+    public async Task LocateNowWakesTheLocationLoopAfterAFullInterval()
+    {
+        var clock = new TestClock(_clock.UtcNow, held: true);
+        var engine = Engine(clock: clock);
+        engine.Start();
+        await UntilAsync(() => _wifi.Scans == 1);
+        clock.Advance(TimeSpan.FromMinutes(5));
+        await UntilAsync(() => _wifi.Scans == 2);
+
+        engine.LocateNow();
+
+        await UntilAsync(() => _wifi.Scans == 3);
+        await engine.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task AStartingConfigWithoutLocationQueuesNoSampleBeforeTheServersConfig()
+    {
+        var engine = Engine(config: new AgentConfig(1, false, null, null, null, null, LocationEnabled: false));
+
+        await engine.LocationPassAsync(default);
+
+        Assert.Equal(0, _wifi.Scans);
+        Assert.Empty(Queued.OfType<LocationSampleEvent>());
     }
 
     [Fact]
@@ -213,11 +275,16 @@ public sealed class TrackingEngineTests : IDisposable
     private sealed class FakeWifi : IWifiScanner
     {
         public WifiScan Next = new([], WifiRadioState.Available);
+        public int Scans;
 
         /// <summary>Access points first to first + count - 1, strongest first.</summary>
         public static WifiScan Scan(int first, int count) => new([.. Enumerable.Range(first, count)
             .Select(index => new WifiAccessPoint($"02:00:00:00:00:{index:x2}", $"net{index}", -45 - index, 6))], WifiRadioState.Available);
 
-        public ValueTask<WifiScan> ScanAsync(CancellationToken cancellationToken) => ValueTask.FromResult(Next);
+        public ValueTask<WifiScan> ScanAsync(CancellationToken cancellationToken)
+        {
+            Interlocked.Increment(ref Scans);
+            return ValueTask.FromResult(Next);
+        }
     }
 }

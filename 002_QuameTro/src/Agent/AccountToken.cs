@@ -67,9 +67,10 @@ internal sealed class AccountToken : ITokenProvider, IDisposable
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
+            if (_lost != 0) return null;
             if (!forceRefresh && _lease is { } held && SilentTokenRenewal.IsUsable(held, DateTimeOffset.UtcNow))
                 return held.AccessToken;
-            if (_lost != 0 || _uninstall.IsCancellationRequested) return null;
+            if (_uninstall.IsCancellationRequested) return null;
             using var renewal = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _uninstall.Token);
             try
             {

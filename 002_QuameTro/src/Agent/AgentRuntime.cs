@@ -59,7 +59,8 @@ internal sealed class AgentRuntime : IAsyncDisposable
         var network = new WindowsNetwork();
         var probes = new TrackingProbes(wifi, new WindowsForeground(), null, null,
             permissions is null ? null : new WindowsGeolocator(permissions), network, null, permissions);
-        var engine = new TrackingEngine(probes, new TrackingOptions(settings.OrgZone, UnexpectedProcessExit: unexpected),
+        var engine = new TrackingEngine(probes, new TrackingOptions(settings.OrgZone, UnexpectedProcessExit: unexpected,
+                Config: settings.Policy.Apply(new AgentConfig(1, false, null, null, null, null))),
             store, sync, session.Api, clock, Settings.Version);
         return Task.FromResult(new AgentRuntime(session, store, network, engine));
     }
@@ -117,9 +118,6 @@ internal sealed class AgentRuntime : IAsyncDisposable
 
         public Task<PlaceResponse[]> GetPlacesAsync(CancellationToken cancellationToken = default) =>
             api.GetPlacesAsync(cancellationToken);
-
-        public Task DeletePlaceAsync(Guid placeId, CancellationToken cancellationToken = default) =>
-            api.DeletePlaceAsync(placeId, cancellationToken);
 
         public Task PutPlaceFingerprintAsync(Guid placeId, PlaceFingerprintUpload fingerprint, CancellationToken cancellationToken = default) =>
             api.PutPlaceFingerprintAsync(placeId, fingerprint, cancellationToken);

@@ -29,8 +29,6 @@ public interface IPlaceApi
 
     Task<PlaceResponse[]> GetPlacesAsync(CancellationToken cancellationToken = default);
 
-    Task DeletePlaceAsync(Guid placeId, CancellationToken cancellationToken = default);
-
     Task PutPlaceFingerprintAsync(Guid placeId, PlaceFingerprintUpload fingerprint, CancellationToken cancellationToken = default);
 }
 

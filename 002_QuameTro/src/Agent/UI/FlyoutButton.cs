@@ -11,8 +11,6 @@ namespace QuameTro.Agent.UI;
 
 internal sealed class FlyoutButton : Button
 {
-    /// <summary>A secondary button has a neutral fill in place of the mint one.</summary>
-    private readonly bool _secondary;
     private readonly bool _iconOnly;
     private FlyoutTheme? _theme;
     private int _dpi = 96;
@@ -21,7 +19,6 @@ internal sealed class FlyoutButton : Button
 
     public FlyoutButton(bool secondary, bool iconOnly)
     {
-        _secondary = secondary;
         _iconOnly = iconOnly;
         SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint |
                  ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
@@ -78,9 +75,9 @@ internal sealed class FlyoutButton : Button
         var shade = !hover ? 0f : MouseButtons == MouseButtons.Left ? .2f : .1f;
         Color? fill = _iconOnly
             ? shade > 0 ? Mix(theme.Surface, theme.Text, shade / 2) : null
-            : !Enabled ? theme.Divider : Mix(_secondary ? theme.TimeSurface : theme.Primary, theme.Text, shade);
+            : !Enabled ? theme.Divider : Mix(theme.Primary, theme.Text, shade);
         var ink = !Enabled ? theme.Muted
-            : _iconOnly || _secondary ? theme.Text
+            : _iconOnly ? theme.Text
             : theme.HighContrast ? SystemColors.HighlightText : theme.Surface;
         var radius = TrayPlacement.Scale(4, _dpi);
         if (fill is { } color)

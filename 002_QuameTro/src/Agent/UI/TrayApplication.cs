@@ -239,9 +239,10 @@ internal sealed class TrayApplication : ApplicationContext
             var cancel = Dialogs.Button("Cancel", DialogResult.Cancel);
             dialog.Controls.Add(Dialogs.Buttons(confirm, cancel));
             // Enter and Escape both act as Cancel, so only an explicit click on Uninstall confirms
-            // removal.
+            // removal; Cancel has the focus, since a focused button takes Enter.
             dialog.AcceptButton = cancel;
             dialog.CancelButton = cancel;
+            dialog.ActiveControl = cancel;
             dialog.Shown += (_, _) => WindowsFlyout.RequestForeground(dialog.Handle);
             // Any result other than OK returns before anything is launched. The finally block
             // still clears the prompt flag.
