@@ -227,10 +227,13 @@ public sealed class TrackingEngine : IAsyncDisposable
                 if (wake is null) await _clock.DelayAsync(wait, token).ConfigureAwait(false);
                 else
                 {
-                    // The side that loses is cancelled, so a wait that lost takes no later release.
+                    // The side that loses is cancelled, and the wake wait is let end before the next
+                    // step, so it takes no later release; one it took while ending is served by that step.
                     using var race = CancellationTokenSource.CreateLinkedTokenSource(token);
-                    await Task.WhenAny(_clock.DelayAsync(wait, race.Token).AsTask(), wake.WaitAsync(race.Token)).ConfigureAwait(false);
+                    var woken = wake.WaitAsync(race.Token);
+                    await Task.WhenAny(_clock.DelayAsync(wait, race.Token).AsTask(), woken).ConfigureAwait(false);
                     race.Cancel();
+                    await woken.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
                 }
             }
             catch (OperationCanceledException) { return; }

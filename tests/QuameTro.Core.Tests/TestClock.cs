@@ -27,6 +27,12 @@ internal sealed class TestClock(DateTimeOffset start, bool held = false) : ICloc
         foreach (var done in due) done.TrySetResult();
     }
 
+    /// <summary>Whether a held delay of this length, started at the current time, is still waiting.</summary>
+    public bool Waits(TimeSpan delay)
+    {
+        lock (_delays) return _delays.Any(pending => pending.Due - MonotonicNow == delay && !pending.Done.Task.IsCompleted);
+    }
+
     public ValueTask DelayAsync(TimeSpan delay, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();

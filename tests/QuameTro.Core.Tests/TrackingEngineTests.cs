@@ -181,7 +181,7 @@ public sealed class TrackingEngineTests : IDisposable
         var clock = new TestClock(_clock.UtcNow, held: true);
         var engine = Engine(clock: clock);
         engine.Start();
-        await UntilAsync(() => _wifi.Scans == 1);
+        await UntilAsync(() => _wifi.Scans == 1 && clock.Waits(TimeSpan.FromMinutes(5)));
         clock.Advance(TimeSpan.FromMinutes(5));
         await UntilAsync(() => _wifi.Scans == 2);
 
