@@ -246,8 +246,7 @@ public sealed class TrackingEngineTests : IDisposable
 
         engine.Start();
         Assert.IsType<IOException>(await failed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (_foreground.Reads < 3 && DateTime.UtcNow < deadline) await Task.Delay(50);
+        await UntilAsync(() => _foreground.Reads >= 3);
         await engine.DisposeAsync();
 
         Assert.True(_foreground.Reads >= 3);
