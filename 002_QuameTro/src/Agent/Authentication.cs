@@ -308,7 +308,7 @@ internal sealed class Authentication(HttpClient http, Settings settings)
             clients?.Dispose();
         }
 
-        // Captures clients, config, resume and the cancellation token. A silent token is followed
+        // Captures clients, config and the cancellation token. A silent token is followed
         // by GetMeAsync, so a server rejection throws instead of returning a session with no
         // profile.
         async Task<AuthSession?> TryAccountAsync(
@@ -317,10 +317,12 @@ internal sealed class Authentication(HttpClient http, Settings settings)
             var tokenResult = await app.AcquireTokenSilent(clients.Scope, account)
                 .ExecuteAsync(token).ConfigureAwait(false);
             EntraClients.LogLease(tokenResult, path);
-            var bearer = AccountToken.ForEntra(clients, tokenResult, resume?.Browser == true);
+            // The app that restored the token, not the saved record, decides which cache renews it.
+            var browser = path == "browser-cache";
+            var bearer = AccountToken.ForEntra(clients, tokenResult, browser);
             var session = new AuthSession(
                 _http, Origin, config, bearer, tokenResult.Account.HomeAccountId.Identifier,
-                resume?.Browser == true, clients);
+                browser, clients);
             session.Profile = await session.Api.GetMeAsync(token).ConfigureAwait(false);
             return session;
         }
