@@ -121,8 +121,7 @@ public sealed class TrackingEngineTests : IDisposable
         await engine.SignOutAsync(lost);
         await engine.SignOutAsync(lost);
         await TicksAsync(engine, 5);
-        var signedOut = Assert.Single(_store.ReadUploadOutbox(500, DateTimeOffset.MaxValue).Select(row => row.Event)
-            .OfType<TrackingStateEvent>(), state => state.State == TrackingState.SignedOut);
+        var signedOut = Assert.Single(Queued.OfType<TrackingStateEvent>(), state => state.State == TrackingState.SignedOut);
         Assert.Equal((lost, TrackingReason.SignInExpired), (signedOut.Ts, signedOut.Reason));
         Assert.Equal(15, engine.Status.TodayCountedSeconds);
     }
