@@ -35,7 +35,7 @@ public sealed record PlaceResponse(
 /// has the same shape as one sent back.
 /// No attributes here, so names come from the snake_case policy: PresenceP becomes "presence_p",
 /// MuRssi "mu_rssi" and SigmaRssi "sigma_rssi". A null Ssid or Channel is omitted. The type is not
-/// listed in the context but is reached through the upload and geolocate types that hold it.
+/// listed in the context but is reached through the place and upload types that hold it.
 /// </summary>
 public sealed record PlaceFingerprintAp(
     string Bssid,
@@ -47,8 +47,7 @@ public sealed record PlaceFingerprintAp(
 
 /// <summary>
 /// Learned-fingerprint upload body.
-/// Aps gets the name "aps" from the naming policy, which matches the explicit name in
-/// GeolocateRequest.
+/// Aps gets the name "aps" from the naming policy, as GeolocateRequest.Aps does.
 /// </summary>
 public sealed record PlaceFingerprintUpload(PlaceFingerprintAp[] Aps);
 
