@@ -318,7 +318,7 @@ internal sealed class Authentication(HttpClient http, Settings settings)
                 .ExecuteAsync(token).ConfigureAwait(false);
             EntraClients.LogLease(tokenResult, path);
             // The app that restored the token, not the saved record, decides which cache renews it.
-            var browser = path == "browser-cache";
+            var browser = ReferenceEquals(app, clients.GetBrowser());
             var bearer = AccountToken.ForEntra(clients, tokenResult, browser);
             var session = new AuthSession(
                 _http, Origin, config, bearer, tokenResult.Account.HomeAccountId.Identifier,
