@@ -877,7 +877,7 @@ internal sealed class TrayApplication : ApplicationContext
         _lifetime.Cancel();
         // ToArray copies the collection, because closing a form removes it from OpenForms during
         // the loop.
-        foreach (var ack in Application.OpenForms.Cast<Form>().ToArray()) ack.Close();
+        foreach (var form in Application.OpenForms.Cast<Form>().ToArray()) form.Close();
         try
         {
             var now = DateTimeOffset.UtcNow;
@@ -934,7 +934,7 @@ internal sealed class TrayApplication : ApplicationContext
         try
         {
             _lifetime.Cancel();
-            foreach (var ack in Application.OpenForms.Cast<Form>().ToArray()) ack.Close();
+            foreach (var form in Application.OpenForms.Cast<Form>().ToArray()) form.Close();
             if (_operation is { } inFlight) await inFlight.Task.ConfigureAwait(true);
             await StopRuntimeAsync(false).ConfigureAwait(true);
         }
@@ -1078,12 +1078,12 @@ internal sealed class TrayApplication : ApplicationContext
             && (_updateRequested is not { } sinceRequested || Environment.TickCount64 - sinceRequested >= 600_000))
         {
             // A bounded background request; never block the shell on signing or network I/O.
-            var manualRequest = _updateRequested is null;
+            var firstRequest = _updateRequested is null;
             // RequestUpdateAsync stamps _updateRequested before its first await, so later Refresh
             // calls see it. Example: first Update state with no stamp, a request and the balloon;
             // 300000 ms later, nothing; at 600000 ms or more, another request with no balloon.
             _ = RequestUpdateAsync(managedRuntime, false);
-            if (manualRequest)
+            if (firstRequest)
                 _tray.ShowBalloon(
                     "Ethos",
                     "A required update is installing. Tracking is off until it finishes.",
