@@ -220,7 +220,6 @@ internal sealed class Authentication(HttpClient http, Settings settings)
     private async Task<AuthSession?> TryEntraSilentAsync(
         AuthConfig config, ResumeIdentity? resume, CancellationToken token)
     {
-        AuthSession? restored;
         // This method owns the clients until a session takes them; setting the variable to null
         // transfers that ownership, so the finally block skips Dispose.
         var clients = await EntraClients.CreateAsync(
@@ -277,12 +276,10 @@ internal sealed class Authentication(HttpClient http, Settings settings)
                         await TryAccountAsync(app, account, path).ConfigureAwait(false)
                             is { } restoredSession)
                     {
-                        restored = restoredSession;
                         DiagnosticLog.Info($"entra-silent succeeded path={path}");
                         clients = null;
-                        return restored;
+                        return restoredSession;
                     }
-                    restored = null;
                 }
                 catch (Exception ex) when (
                     !token.IsCancellationRequested &&
