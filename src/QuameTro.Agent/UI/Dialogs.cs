@@ -51,7 +51,7 @@ internal static class Dialogs
     {
         // AutoScaleDimensions of 96 means every size given is in 96-DPI pixels and grows on
         // higher-DPI displays.
-        var form = new Form
+        return new Form
         {
             Text = title,
             AutoScaleMode = AutoScaleMode.Dpi,
@@ -63,7 +63,6 @@ internal static class Dialogs
             MaximizeBox = false,
             MinimizeBox = false
         };
-        return form;
     }
 
     [ExcludeFromCodeCoverage]
