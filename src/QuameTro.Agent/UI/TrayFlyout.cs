@@ -355,7 +355,7 @@ internal sealed class TrayFlyout : WinForms.Form, WinForms.IMessageFilter
         // uninstall. ActiveControl is set only while the form is visible.
         var action = _primary.Visible ? _primary : null;
         AcceptButton = action;
-        if (Visible) ActiveControl = action ?? (WinForms.Control)_uninstall;
+        if (Visible) ActiveControl = action ?? _uninstall;
     }
 
     private void UpdateLabels()
