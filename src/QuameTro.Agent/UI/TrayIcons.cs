@@ -19,7 +19,7 @@ internal sealed class TrayIcons : IDisposable
     /// </summary>
     public Icon Get(TrayIconState state, int dpi)
     {
-        var key = (state, dpi, FlyoutTheme.UsesDarkMode("SystemUsesLightTheme"));
+        var key = (state, dpi, Dark: FlyoutTheme.UsesDarkMode("SystemUsesLightTheme"));
         if (_icons.TryGetValue(key, out var cached)) return cached;
 
         var size = TrayPlacement.Scale(16, dpi);
@@ -27,12 +27,12 @@ internal sealed class TrayIcons : IDisposable
         using (var g = Graphics.FromImage(bitmap))
         {
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            var (glyph, color) = TrayState.Appearance(state, key.Item3);
+            var (glyph, color) = TrayState.Appearance(state, key.Dark);
             using var disc = new SolidBrush(color);
             g.FillEllipse(disc, .5f, .5f, size - 1, size - 1);
             var inset = size * .22f;
             TrayDrawing.Glyph(g, glyph, new RectangleF(inset, inset, size - inset * 2, size - inset * 2),
-                key.Item3 ? Color.FromArgb(0x1C, 0x1C, 0x1C) : Color.White, Math.Max(1.2f, size / 11f));
+                key.Dark ? Color.FromArgb(0x1C, 0x1C, 0x1C) : Color.White, Math.Max(1.2f, size / 11f));
         }
 
         // The clone owns a copy of the handle, so the one GDI+ made can be destroyed at once.
