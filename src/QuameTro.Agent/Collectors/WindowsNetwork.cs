@@ -151,8 +151,8 @@ internal sealed partial class WindowsNetwork : INetworkProbe, IDisposable
         // the lookup fails.
         int index = BestRoute(false);
         int index6 = BestRoute(true);
-        string? wiredId = null, wirelessId = null,
-            wiredGateway4 = null, wirelessGateway6 = null;
+        string? ipv4RouteId = null, ipv6RouteId = null,
+            ipv4Gateway = null, ipv6Gateway = null;
         foreach (NetworkInterface nic in interfaces)
         {
             token.ThrowIfCancellationRequested();
@@ -167,19 +167,19 @@ internal sealed partial class WindowsNetwork : INetworkProbe, IDisposable
                 if (index >= 0 && nic.Supports(NetworkInterfaceComponent.IPv4) &&
                     properties.GetIPv4Properties()?.Index == index)
                 {
-                    // Despite the names, wiredId/wiredGateway4 come from the IPv4 best route and
-                    // wirelessId/wirelessGateway6 from the IPv6 one, whatever the adapter type.
+                    // ipv4RouteId/ipv4Gateway come from the IPv4 best route and
+                    // ipv6RouteId/ipv6Gateway from the IPv6 one, whatever the adapter type.
                     // Each gateway is the first one of the matching address family.
-                    wiredId = nic.Id;
-                    wiredGateway4 = properties.GatewayAddresses
+                    ipv4RouteId = nic.Id;
+                    ipv4Gateway = properties.GatewayAddresses
                         .FirstOrDefault(item => item.Address.AddressFamily ==
                             AddressFamily.InterNetwork)?.Address.ToString();
                 }
                 if (index6 >= 0 && nic.Supports(NetworkInterfaceComponent.IPv6) &&
                     properties.GetIPv6Properties()?.Index == index6)
                 {
-                    wirelessId = nic.Id;
-                    wirelessGateway6 = properties.GatewayAddresses
+                    ipv6RouteId = nic.Id;
+                    ipv6Gateway = properties.GatewayAddresses
                         .FirstOrDefault(item => item.Address.AddressFamily ==
                             AddressFamily.InterNetworkV6)?.Address.ToString();
                 }
@@ -206,7 +206,7 @@ internal sealed partial class WindowsNetwork : INetworkProbe, IDisposable
             {
                 // If the id doesn't parse, preferred is Guid.Empty and no interface is ranked
                 // first.
-                Guid.TryParse(wiredId ?? wirelessId, out Guid preferred);
+                Guid.TryParse(ipv4RouteId ?? ipv6RouteId, out Guid preferred);
                 foreach (InterfaceState state in
                     states.Where(item => item.Connected)
                         .OrderByDescending(item => item.Id == preferred))
@@ -227,11 +227,11 @@ internal sealed partial class WindowsNetwork : INetworkProbe, IDisposable
         // The gateway is the IPv4 one when an IPv4 route adapter exists, otherwise the IPv6 one.
         // The secondary id is null when both ids are equal, including when both are null.
         return ValueTask.FromResult(new NetworkSnapshot(adapters,
-            wiredId ?? wirelessId, ssid, bssid,
-            wiredId is null ? wirelessGateway6 : wiredGateway4,
-            wirelessId == wiredId ? null : wirelessId,
+            ipv4RouteId ?? ipv6RouteId, ssid, bssid,
+            ipv4RouteId is null ? ipv6Gateway : ipv4Gateway,
+            ipv6RouteId == ipv4RouteId ? null : ipv6RouteId,
             bssids,
-            wirelessGateway6, connected));
+            ipv6Gateway, connected));
     }
 
     private static AdapterType TypeOf(NetworkInterfaceType type) => type switch
