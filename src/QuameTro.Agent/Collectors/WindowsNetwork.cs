@@ -212,15 +212,15 @@ internal sealed partial class WindowsNetwork : INetworkProbe, IDisposable
                         .OrderByDescending(item => item.Id == preferred))
                 {
                     token.ThrowIfCancellationRequested();
-                    (string? station, string? value) = Wlan.Connection(wlan, state.Id);
+                    (string? interfaceSsid, string? interfaceBssid) = Wlan.Connection(wlan, state.Id);
                     // Interfaces with no readable BSSID are skipped entirely.
-                    if (value is null) continue;
+                    if (interfaceBssid is null) continue;
                     if (bssid is null)
                     {
-                        ssid = station;
-                        bssid = value;
+                        ssid = interfaceSsid;
+                        bssid = interfaceBssid;
                     }
-                    bssids.Add(value);
+                    bssids.Add(interfaceBssid);
                 }
             }
         }
