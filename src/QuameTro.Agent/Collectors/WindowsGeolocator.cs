@@ -19,7 +19,7 @@ internal sealed class WindowsGeolocator : IGeolocatorProbe
 
     private readonly WindowsPermissionMonitor _permissions;
     private DateTimeOffset _retryAt;
-    private GeoFix? _shadow;
+    private GeoFix? _lastFix;
     private int _locationRevision;
     public WindowsGeolocator(WindowsPermissionMonitor permissions)
     {
@@ -36,10 +36,10 @@ internal sealed class WindowsGeolocator : IGeolocatorProbe
         CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        PermissionAccess locations = _permissions.Read().Location;
-        if (locations != PermissionAccess.Allowed)
+        PermissionAccess access = _permissions.Read().Location;
+        if (access != PermissionAccess.Allowed)
         {
-            return new(locations == PermissionAccess.DeniedByUser ?
+            return new(access == PermissionAccess.DeniedByUser ?
                     Core.Contracts.GeolocatorStatus.Denied :
                     Core.Contracts.GeolocatorStatus.Unavailable, null);
         }
@@ -50,7 +50,7 @@ internal sealed class WindowsGeolocator : IGeolocatorProbe
         if (_locationRevision != revision)
         {
             _locationRevision = revision;
-            _shadow = null;
+            _lastFix = null;
             _retryAt = DateTimeOffset.MinValue;
         }
         DateTimeOffset now = DateTimeOffset.UtcNow;
@@ -80,7 +80,7 @@ internal sealed class WindowsGeolocator : IGeolocatorProbe
             token.ThrowIfCancellationRequested();
             Windows.Devices.Geolocation.Geocoordinate coordinate = position.Coordinate;
             Windows.Devices.Geolocation.BasicGeoposition point = coordinate.Point.Position;
-            _shadow = new(point.Latitude, point.Longitude,
+            _lastFix = new(point.Latitude, point.Longitude,
                 coordinate.Accuracy, coordinate.Timestamp);
             _retryAt = now.AddMinutes(10);
         }
@@ -89,7 +89,7 @@ internal sealed class WindowsGeolocator : IGeolocatorProbe
         {
             // Reached when the failure carries this HResult. The monitor is told, so later reads
             // see the denial.
-            _shadow = null;
+            _lastFix = null;
             _permissions.ReportLocationDenied();
             return new(Core.Contracts.GeolocatorStatus.Denied, null);
         }
@@ -106,6 +106,6 @@ internal sealed class WindowsGeolocator : IGeolocatorProbe
     /// Rejects fixes stamped in the future and fixes older than MaxFixAge.
     /// </summary>
     private GeoFix? FreshFix(DateTimeOffset now) =>
-        _shadow is { } fix && fix.Timestamp <= now &&
+        _lastFix is { } fix && fix.Timestamp <= now &&
         now - fix.Timestamp <= MaxFixAge ? fix : null;
 }
