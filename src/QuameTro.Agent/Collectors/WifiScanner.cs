@@ -114,7 +114,7 @@ internal sealed class WifiScanner : IWifiScanner
         var scanDenied = false;
         // Verification forces an active scan on just the selected adapter, ignoring the 60-second
         // limit.
-        var enrollmentRequested = purpose == WifiScanPurpose.Verification;
+        var verificationRequested = purpose == WifiScanPurpose.Verification;
         // Connected interfaces sort first; with none available this yields the default value with
         // Guid.Empty, which later maps AdapterId to null.
         var selected = interfaces
@@ -123,7 +123,7 @@ internal sealed class WifiScanner : IWifiScanner
             .FirstOrDefault();
         if (client is not null && available.Count > 0)
         {
-            var activeDue = enrollmentRequested ||
+            var activeDue = verificationRequested ||
                             Due(_lastActiveScan, seconds: 60);
             if (activeDue)
             {
@@ -131,7 +131,7 @@ internal sealed class WifiScanner : IWifiScanner
                 // Stamped before the await, so a denied, failed or cancelled request still counts
                 // toward the limit.
                 _lastActiveScan = Stopwatch.GetTimestamp();
-                var target = enrollmentRequested
+                var target = verificationRequested
                     ? [selected.Id]
                     : available;
                 var active = await RequestScanAsync(client, target, token)
@@ -139,7 +139,7 @@ internal sealed class WifiScanner : IWifiScanner
                 scanDenied |= active.AccessDenied;
                 // Denial ends the read only when one interface was targeted; with several, the
                 // cached lists of the others are still read.
-                if (active.AccessDenied && (enrollmentRequested || available.Count == 1))
+                if (active.AccessDenied && (verificationRequested || available.Count == 1))
                 {
                     return new WifiScan([], radio, AccessDenied: true);
                 }
@@ -166,7 +166,7 @@ internal sealed class WifiScanner : IWifiScanner
         // For verification, netsh runs only when no interface was available; otherwise it runs at
         // most once per 60 seconds. For example, two access points with the last fallback 90
         // seconds ago means netsh runs, and its results are merged and normalized again.
-        var fallbackDue = enrollmentRequested
+        var fallbackDue = verificationRequested
             ? available.Count == 0
             : Due(_lastFallback, 60);
         if (unreliable && fallbackDue)
@@ -308,11 +308,11 @@ internal sealed class WifiScanner : IWifiScanner
         foreach (var iface in interfaces)
         {
             token.ThrowIfCancellationRequested();
-            var request = Wlan.WlanScan(client, in iface, 0, 0, 0);
-            denied |= request == 5;
+            var result = Wlan.WlanScan(client, in iface, 0, 0, 0);
+            denied |= result == 5;
             // A nonzero result completes that interface as failed right away, so WhenAll does not
             // wait the full timeout for it.
-            if (request != 0) pending[iface].TrySetResult(false);
+            if (result != 0) pending[iface].TrySetResult(false);
         }
         try
         {
