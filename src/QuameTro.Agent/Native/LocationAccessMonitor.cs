@@ -37,7 +37,7 @@ internal sealed class LocationAccessMonitor : IDisposable
     /// True while Windows still has to ask the user: a request then shows its prompt rather than
     /// meeting a decision already made.
     /// </summary>
-    public bool ShouldRequestWithoutPrompt() => State == LocationAccessState.PromptRequired;
+    public bool IsPromptRequired() => State == LocationAccessState.PromptRequired;
 
     /// <summary>Returns whether the state changed.</summary>
     public bool Refresh()

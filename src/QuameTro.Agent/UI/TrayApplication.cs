@@ -767,7 +767,7 @@ internal sealed class TrayApplication : ApplicationContext
         permissions.Refresh();
         // One foreground-only, one-time check: a user at the PC is engaged, so the grant
         // surfaces close to the event that produced it instead of at the next collection.
-        if (!_automaticLocationCheckAttempted && permissions.Location.ShouldRequestWithoutPrompt())
+        if (!_automaticLocationCheckAttempted && permissions.Location.IsPromptRequired())
         {
             _automaticLocationCheckAttempted = true;
             // An invisible Form.Show is flaky: Windows decides whether the prompt may take the
