@@ -1074,7 +1074,7 @@ internal sealed class TrayApplication : ApplicationContext
         // End a manual check once an update has gone away, or stopped trying since.
         if (state.Action != TrayAction.Update) _updateRequested = null;
         else if (!_exiting
-            && _runtime is { } managedRuntime
+            && _runtime is { } runtime
             && (_updateRequested is not { } sinceRequested || Environment.TickCount64 - sinceRequested >= 600_000))
         {
             // A bounded background request; never block the shell on signing or network I/O.
@@ -1082,7 +1082,7 @@ internal sealed class TrayApplication : ApplicationContext
             // RequestUpdateAsync stamps _updateRequested before its first await, so later Refresh
             // calls see it. Example: first Update state with no stamp, a request and the balloon;
             // 300000 ms later, nothing; at 600000 ms or more, another request with no balloon.
-            _ = RequestUpdateAsync(managedRuntime, false);
+            _ = RequestUpdateAsync(runtime, false);
             if (firstRequest)
                 _tray.ShowBalloon(
                     "Ethos",
