@@ -47,10 +47,10 @@ namespace QuameTro.Core.Contracts;
         typeof(UtcTimestampConverter),
         typeof(WireEnumConverterFactory),
     })]
-// --- M1: events ---
+// --- events ---
 // Event payloads
 [JsonSerializable(typeof(AgentEvent))]
-// --- M2: registration / config / batch ---
+// --- registration / config / batch ---
 // Registration
 [JsonSerializable(typeof(DeviceRegistration))]
 [JsonSerializable(typeof(RegistrationResponse))]
@@ -58,24 +58,24 @@ namespace QuameTro.Core.Contracts;
 // Batch
 [JsonSerializable(typeof(EventBatch))]
 [JsonSerializable(typeof(BatchResponse))]
-// --- M3: places ---
+// --- places ---
 // Locate
 [JsonSerializable(typeof(PlaceMetadata))]
 [JsonSerializable(typeof(PlaceFingerprintUpload))]
 [JsonSerializable(typeof(PlaceResponse))]
 [JsonSerializable(typeof(PlaceResponse[]))]
-// --- M4: location + network ---
+// --- location + network ---
 // Location-assist wire + auth/health contracts.
 [JsonSerializable(typeof(GeolocateRequest))]
 [JsonSerializable(typeof(GeolocateResponse))]
 [JsonSerializable(typeof(NetworkResponse))]
-// --- M5: auth ---
+// --- auth ---
 // Auth
 [JsonSerializable(typeof(DevLoginRequest))]
 [JsonSerializable(typeof(DevLoginResponse))]
 [JsonSerializable(typeof(AuthConfig))]
 [JsonSerializable(typeof(UserProfile))]
-// --- M7: dashboard ---
+// --- dashboard ---
 // Health / errors
 [JsonSerializable(typeof(HealthResponse))]
 [JsonSerializable(typeof(ApiError))]

@@ -6,7 +6,7 @@ public sealed record VpnInterface(string Name, string Description, VpnKind Kind)
 /// <summary>
 /// Strongly typed, hash-stable snapshot of the permission-free context that was captured
 /// when a fix was taken. Emitted as canonical JSON to fixes.location_context for forensics
-/// only — never compared (spec §3.5, §4.2). Coordinates are NOT here; they go through a
+/// only — never compared. Coordinates are NOT here; they go through a
 /// nullable Geo on the TimebasedLocationFix row.
 /// </summary>
 public sealed record LocationContext(
