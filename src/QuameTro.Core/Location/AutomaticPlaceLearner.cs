@@ -51,18 +51,18 @@ internal sealed class AutomaticPlaceLearner(
     internal static readonly TimeSpan Cooldown = TimeSpan.FromMinutes(30);
     private static readonly TimeSpan MinimumSeparation = TimeSpan.FromMinutes(10);
     /// <summary>
-    /// The baseline set, paired with _previousAt; it is replaced only when there is none or overlap
+    /// The baseline set, paired with _baselineAt; it is replaced only when there is none or overlap
     /// drops below 0.6, so the ten-minute wait restarts on each change.
     /// </summary>
-    private HashSet<string>? _previous;
+    private HashSet<string>? _baseline;
     /// <summary>
     /// The most recent non-empty set; each scan must also match it, not just the baseline.
     /// </summary>
     private HashSet<string>? _latest;
-    private TimeSpan _previousAt;
+    private TimeSpan _baselineAt;
     private PlaceLearningAttempt[]? _attempts;
 
-    public void Reset() => _previous = _latest = null;
+    public void Reset() => _baseline = _latest = null;
 
     public PlaceLearningObservation Observe(WifiScan scan, TimeSpan tick, bool known)
     {
@@ -75,27 +75,27 @@ internal sealed class AutomaticPlaceLearner(
             Reset();
             return new(null, null, reason ?? "no_aps", null, null, false);
         }
-        var elapsed = tick - _previousAt;
-        int? elapsedSeconds = _previous is null ? null : (int)Math.Min(elapsed.TotalSeconds, int.MaxValue);
-        double? overlap = _previous is null ? null : Jaccard(_previous, current);
+        var elapsed = tick - _baselineAt;
+        int? elapsedSeconds = _baseline is null ? null : (int)Math.Min(elapsed.TotalSeconds, int.MaxValue);
+        double? overlap = _baseline is null ? null : Jaccard(_baseline, current);
         // Skipped right after a baseline is set, when _latest is the baseline itself. Example:
         // baseline {a,b,c,d}, latest and current {a,b,c,e}: pairwise 3/5 = 0.6, latest 1.0, so
         // overlap is 0.6 and passes.
-        if (_latest is not null && !ReferenceEquals(_latest, _previous) && overlap is { } pairwise)
+        if (_latest is not null && !ReferenceEquals(_latest, _baseline) && overlap is { } pairwise)
             overlap = Math.Min(pairwise, Jaccard(_latest, current));
         _latest = current;
 
         if (overlap is null || overlap < MinimumOverlap)
         {
-            _previous = current;
-            _previousAt = tick;
+            _baseline = current;
+            _baselineAt = tick;
             return new(null, tick + MinimumSeparation, overlap is null ? "baseline" : "different_environment",
                 elapsedSeconds, overlap, true);
         }
         // Same environment but under ten minutes since the baseline; the baseline is kept, so
         // further matching scans finish the wait.
         if (elapsed < MinimumSeparation)
-            return new(null, _previousAt + MinimumSeparation, "separation", elapsedSeconds, overlap, false);
+            return new(null, _baselineAt + MinimumSeparation, "separation", elapsedSeconds, overlap, false);
         // The attempt is reserved here, so the cooldown applies even if the later burst fails.
         if (!ReserveAttempt(current))
             return new(null, null, "cooldown", elapsedSeconds, overlap, false);
@@ -146,24 +146,24 @@ internal sealed class AutomaticPlaceLearner(
             PlaceKind.Place,
             scans,
             clock.UtcNow,
-            out var minAps,
-            out var maxAps,
+            out var fingerprintAps,
+            out var coreAps,
             fix,
             true,
             null,
             asn);
-        if (candidate is null) return Result("thin_fingerprint", aps: minAps, core: maxAps);
+        if (candidate is null) return Result("thin_fingerprint", aps: fingerprintAps, core: coreAps);
         // Counts APs with PresenceP of at least 0.8 that were also in the observed environment.
-        // Example: maxAps 10 with 5 such APs gives 0.5, below 0.6, so the result is
+        // Example: coreAps 10 with 5 such APs gives 0.5, below 0.6, so the result is
         // environment_changed.
         var coverage = candidate.Fingerprint.Count(ap => ap.PresenceP >= .8 && environment.Contains(ap.Bssid));
-        if ((double)coverage / maxAps < MinimumOverlap) return Result("environment_changed", aps: minAps, core: maxAps);
+        if ((double)coverage / coreAps < MinimumOverlap) return Result("environment_changed", aps: fingerprintAps, core: coreAps);
         return Result("accepted", candidate with
         {
             Auto = true,
             Label = label,
             FpHash = WifiFingerprint.ClusterKey(PlaceDirectory.AsScan(candidate.Fingerprint))
-        }, minAps, maxAps);
+        }, fingerprintAps, coreAps);
     }
 
     private bool ReserveAttempt(HashSet<string> current)

@@ -8,6 +8,6 @@ internal readonly record struct PlaceLearningObservation(
     HashSet<string> Environment,
     TimeSpan? FollowUpAt,
     string Reason,
-    int? PreviousAgeSeconds = null,
+    int? BaselineAgeSeconds = null,
     double? Jaccard = null,
     bool NewEnvironment = false);
