@@ -23,7 +23,7 @@ public sealed class GnssPlausibility
 
     public GnssPlausibility(int frozenReadings = 5) => _frozenReadings = frozenReadings;
 
-    public (GeoFix? WalkResolved, bool Frozen) Check(GnssReading? reading, DateTimeOffset now)
+    public (GeoFix? Fix, bool Frozen) Check(GnssReading? reading, DateTimeOffset now)
     {
         if (reading is not { } gnss || gnss.Fix.AccuracyM > 50 ||
             !LocationResolver.IsCurrent(gnss.Fix, now, TimeSpan.FromMinutes(2)))
@@ -32,7 +32,7 @@ public sealed class GnssPlausibility
             return (null, false);
         }
 
-        var walked = false;
+        var frozen = false;
         if (_previous is not { } before)
         {
             _staticDopCount = 1;
@@ -67,13 +67,13 @@ public sealed class GnssPlausibility
             // repeated unchanged for the configured number of readings.
             var supersonic = distance / dtMinutes > 120_000;
             // 120 000 m per minute equals 2000 m/s.
-            walked = supersonic || stationaryJump || (jumpExceeded && _staticDopCount >= _frozenReadings);
+            frozen = supersonic || stationaryJump || (jumpExceeded && _staticDopCount >= _frozenReadings);
         }
 
-        if (!walked)
+        if (!frozen)
         {
             _previous = gnss;
         }
-        return walked ? (null, true) : (gnss.Fix, false);
+        return frozen ? (null, true) : (gnss.Fix, false);
     }
 }
