@@ -32,10 +32,10 @@ public sealed class FingerprintDrift
         var candidates = (anchor.Drift?.Candidates ?? []).ToDictionary(candidate => candidate.Ap.Bssid);
         // BSSIDs must be unique here, since ToDictionary throws on duplicates.
         var visits = observations.ToDictionary(item => item.AccessPoint.Bssid);
-        var core = new List<AnchorAp>(anchor.Fingerprint.Length);
+        var fingerprint = new List<AnchorAp>(anchor.Fingerprint.Length);
         // When core is missing, the fingerprint and candidates are kept as they were.
         if (missingCore)
-            core.AddRange(anchor.Fingerprint);
+            fingerprint.AddRange(anchor.Fingerprint);
         else
         {
             foreach (var ap in anchor.Fingerprint)
@@ -43,9 +43,9 @@ public sealed class FingerprintDrift
                 // Removing matched entries leaves only unknown access points for the candidate
                 // loop; unmatched known ones decay toward zero presence.
                 if (visits.Remove(ap.Bssid, out var visit))
-                    core.Add(ap with { PresenceP = Ema(ap.PresenceP, visit.ObservedFraction), MuRssi = Ema(ap.MuRssi, visit.AverageRssi), LastSeen = timestamp });
+                    fingerprint.Add(ap with { PresenceP = Ema(ap.PresenceP, visit.ObservedFraction), MuRssi = Ema(ap.MuRssi, visit.AverageRssi), LastSeen = timestamp });
                 else
-                    core.Add(ap with { PresenceP = Ema(ap.PresenceP, 0) });
+                    fingerprint.Add(ap with { PresenceP = Ema(ap.PresenceP, 0) });
             }
             foreach (var visit in visits.Values)
             {
@@ -58,7 +58,7 @@ public sealed class FingerprintDrift
                 var anchorAp = new AnchorAp(ap.Bssid, ap.Ssid, ap.Channel, visit.ObservedFraction, mean, 2, timestamp);
                 if (count >= _options.NewApVisitCount)
                 {
-                    core.Add(anchorAp);
+                    fingerprint.Add(anchorAp);
                     candidates.Remove(anchorAp.Bssid);
                 }
                 else
@@ -75,7 +75,7 @@ public sealed class FingerprintDrift
         // to 0.45 and goes.
         return anchor with
         {
-            Fingerprint = core.Where(static ap => ap.PresenceP >= .5).ToArray(),
+            Fingerprint = fingerprint.Where(static ap => ap.PresenceP >= .5).ToArray(),
             Drift = state,
             LastRefreshWeek = missingCore ? anchor.LastRefreshWeek : Math.Max(anchor.LastRefreshWeek, refreshWeek)
         };
