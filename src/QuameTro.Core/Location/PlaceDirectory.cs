@@ -122,7 +122,7 @@ internal static class PlaceDirectory
             // seen after normalization, so the first occurrence wins.
             if (bssid is null || !double.IsFinite(source.SigmaRssi) || source.SigmaRssi <= 0 ||
                 source.PresenceP is not (>= 0.5 and <= 1) ||
-                (double)source.MuRssi is not (>= -120 and <= 0) || !seen.Add(bssid))
+                source.MuRssi is not (>= -120 and <= 0) || !seen.Add(bssid))
             {
                 continue;
             }
