@@ -36,7 +36,7 @@ public sealed class FingerprintBuilder
     /// <summary>
     /// A fixed default option set is used when none is given.
     /// </summary>
-    public FingerprintBuilder(MatcherOptions? options = null) => _options = options ?? new MatcherOptions(55, 2.5, 100, .25, 1, 2.5, .6, -3, -65, 75, 8, 4);
+    public FingerprintBuilder(MatcherOptions? options = null) => _options = options ?? new MatcherOptions();
 
     public PlaceAnchor Build(string name, PlaceKind kind, IReadOnlyList<WifiScan> scans, DateTimeOffset timestamp,
         GeoFix? coordinates = null, bool agentOnly = true, Guid? placeId = null, int? baselineAsn = null)
