@@ -125,9 +125,9 @@ public static class UninstallPlan
     /// <summary>True only for Windows usage records for the agent executable itself.</summary>
     public static bool IsProductUsageKey(string key)
     {
-        var app = key.LastIndexOf('#');
-        return app >= 0 && string.Equals(
-            key[(app + 1)..], AgentExe, StringComparison.OrdinalIgnoreCase);
+        var separator = key.LastIndexOf('#');
+        return separator >= 0 && string.Equals(
+            key[(separator + 1)..], AgentExe, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
