@@ -74,10 +74,10 @@ public sealed class FingerprintBuilder
             rows.Sort((a, b) => a.Rssi.CompareTo(b.Rssi)); var median = (rows[rows.Count / 2].Rssi + rows[(rows.Count - 1) / 2].Rssi) / 2.0;
             // Takes SSID and channel from the first reading, after the sort, on the most frequent
             // channel.
-            var label = rows.GroupBy(ap => ap.Channel).MaxBy(group => group.Count())!.First();
+            var reading = rows.GroupBy(ap => ap.Channel).MaxBy(group => group.Count())!.First();
             // Presence is the share of scans that include the access point; spread is never below
             // 2.
-            return new AnchorAp(pair.Key, label.Ssid, label.Channel, (double)rows.Count / scans.Count, median, Math.Max(2, sd), timestamp);
+            return new AnchorAp(pair.Key, reading.Ssid, reading.Channel, (double)rows.Count / scans.Count, median, Math.Max(2, sd), timestamp);
         }).OrderBy(static ap => ap.Bssid, StringComparer.Ordinal).ToArray();
         apCount = candidates.Length;
         coreCount = candidates.Count(ap => ap.PresenceP >= 0.8);
