@@ -220,8 +220,8 @@ if ($Task) {
                 ? "; restored " + journal.From + "." : ".")));
         // The failed pair is written only after a rollback, and only when a schedule file already
         // exists.
-        if (kind == IntegrityKind.RolledBack && Read<Schedule>(SchedulePath) is { } keepered)
-            Write(SchedulePath, keepered with { Failure = new(journal.From, journal.To, MaintenanceVersion) });
+        if (kind == IntegrityKind.RolledBack && Read<Schedule>(SchedulePath) is { } schedule)
+            Write(SchedulePath, schedule with { Failure = new(journal.From, journal.To, MaintenanceVersion) });
         string stage = Path.Combine(BundleWork, "stage");
         if (Directory.Exists(stage))
         {
