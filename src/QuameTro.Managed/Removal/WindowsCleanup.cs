@@ -140,12 +140,12 @@ public static class WindowsCleanup
             // Lock errors 32 and 33 from children are held so the remaining siblings are still
             // tried. The most recent one is rethrown afterwards, and any other error stops the
             // loop at once.
-            Exception? first = null;
+            Exception? last = null;
             foreach (var child in Directory.GetFileSystemEntries(path))
                 try { RemovePinned(child); }
                 catch (Win32Exception exception) when (exception.NativeErrorCode is 32 or 33)
-                { first = exception; }
-            if (first is not null) throw first;
+                { last = exception; }
+            if (last is not null) throw last;
         }
 
         // POSIX disposition removes files and directories.
