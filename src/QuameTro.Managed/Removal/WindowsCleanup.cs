@@ -244,7 +244,7 @@ public static class WindowsCleanup
                 uint size = 0;
                 // The query uses a null buffer and a size of 0, so it only reports whether the
                 // value exists and what type it has.
-                var status2 = RegQueryValueEx(
+                var linkStatus = RegQueryValueEx(
                     opened,
                     "SymbolicLinkValue",
                     IntPtr.Zero,
@@ -253,15 +253,15 @@ public static class WindowsCleanup
                     ref size);
                 // A status of 0 or 234 together with type 6 marks the key as a link. Status 2
                 // means the value is absent and is accepted as a plain key.
-                if ((status2 == 0 || status2 == 234) && type == 6)
+                if ((linkStatus == 0 || linkStatus == 234) && type == 6)
                 {
                     opened.Dispose();
                     throw new IOException("Refusing to follow a registry link at " + path);
                 }
-                if (status2 is not (0 or 2 or 234))
+                if (linkStatus is not (0 or 2 or 234))
                 {
                     opened.Dispose();
-                    throw new Win32Exception(status2,
+                    throw new Win32Exception(linkStatus,
                         "Cannot check registry key " + path + ".");
                 }
 
