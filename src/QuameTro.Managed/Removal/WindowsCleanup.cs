@@ -175,14 +175,14 @@ public static class WindowsCleanup
             "Cannot delete " + path + " (Win32 " + error + ").");
     }
 
-    static SafeFileHandle? Open(string path, uint access, bool allowSharing)
+    static SafeFileHandle? Open(string path, uint access, bool denyOthersDelete)
     {
         // BackupSemantics allows directories to be opened, and OpenReparsePoint opens a link
         // instead of its target.
         var file = CreateFile(
             path,
             access,
-            allowSharing ? 3u : 7u,
+            denyOthersDelete ? 3u : 7u,
             IntPtr.Zero,
             3,
             OpenReparsePoint | BackupSemantics,
