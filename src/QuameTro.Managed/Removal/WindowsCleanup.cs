@@ -343,7 +343,7 @@ public static class WindowsCleanup
                 // The handle is stored before the reparse check, so Dispose still frees it if the
                 // check throws.
                 handles.Add(handle);
-                if ((Attributes(handle, prefix) & 0x400) != 0)
+                if ((Attributes(handle, prefix) & (uint)FileAttributes.ReparsePoint) != 0)
                     throw new IOException("Refusing to traverse a reparse point at " + prefix);
             }
             return true;
